@@ -1,0 +1,8 @@
+namespace BSAReader
+{
+	public struct BSAFileEntry
+	{
+		public uint FileSize;
+		public uint FileOffset;
+	}
+}
