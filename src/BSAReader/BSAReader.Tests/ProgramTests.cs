@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Text;
+using Xunit;
+
+// Console is process-wide: the tests must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace BSAReader.Tests
+{
+	/// <summary>
+	/// Runs the program through its entry point as a user does, on a small archive built in a temp folder.
+	/// </summary>
+	public class ProgramTests : IDisposable
+	{
+		private static readonly string[] Names = { "meshes\\m\\probe.nif", "textures\\tx_a.dds", "icons\\i.tga" };
+		private static readonly string[] Contents = { "NIF-probe-data", "DDS", "TGA-icon" };
+
+		private string mTempDir;
+		private string mBsaFile;
+
+		public ProgramTests()
+		{
+			mTempDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+			Directory.CreateDirectory(mTempDir);
+			mBsaFile = Path.Combine(mTempDir, "test.bsa");
+
+			// signature, hash table offset, file count, size/offset pairs, name offsets, names, hashes, data
+			BinaryWriter writer = new BinaryWriter(File.Create(mBsaFile));
+			int namesLength = 0;
+			foreach (string name in Names) namesLength += name.Length + 1;
+			writer.Write(0x100u);
+			writer.Write((uint)(Names.Length * 12 + namesLength));
+			writer.Write((uint)Names.Length);
+			int offset = 0;
+			foreach (string data in Contents)
+			{
+				writer.Write((uint)data.Length);
+				writer.Write((uint)offset);
+				offset += data.Length;
+			}
+			offset = 0;
+			foreach (string name in Names)
+			{
+				writer.Write((uint)offset);
+				offset += name.Length + 1;
+			}
+			foreach (string name in Names) writer.Write(Encoding.ASCII.GetBytes(name + "\0"));
+			foreach (string name in Names) writer.Write(0UL);
+			foreach (string data in Contents) writer.Write(Encoding.ASCII.GetBytes(data));
+			writer.Close();
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(mTempDir, true);
+		}
+
+		private static string Run(string input, params string[] args)
+		{
+			TextWriter oldOut = Console.Out;
+			TextReader oldIn = Console.In;
+			StringWriter output = new StringWriter();
+			Console.SetOut(output);
+			Console.SetIn(new StringReader(input));
+			try
+			{
+				typeof(BSAFile).Assembly.EntryPoint.Invoke(null, new object[] { args });
+			}
+			finally
+			{
+				Console.SetOut(oldOut);
+				Console.SetIn(oldIn);
+			}
+			return output.ToString();
+		}
+
+		[Fact]
+		public void NoArgumentsPrintsBannerAndUsage()
+		{
+			string output = Run("");
+			Assert.Contains("BSA File Extractor", output);
+			Assert.Contains("-bsa:<filename>", output);
+			Assert.Contains("-listfiles", output);
+		}
+
+		[Fact]
+		public void ListFilesPrintsHeaderSummaryAndEveryName()
+		{
+			string output = Run("", "-bsa:" + mBsaFile, "-listfiles");
+			Assert.Contains("Header size:       85", output);
+			Assert.Contains("Files in archive:  3", output);
+			foreach (string name in Names) Assert.Contains("\t" + name, output);
+			Assert.DoesNotContain("-bsa:<filename>", output);
+		}
+
+		[Fact]
+		public void BadArgumentsPrintTheErrorAndUsage()
+		{
+			string notBsa = Path.Combine(mTempDir, "not.bsa");
+			File.WriteAllBytes(notBsa, new byte[12]);
+			string output = Run("", "-bsa:" + notBsa, "-listfiles");
+			Assert.Contains(notBsa + " is not a recognized BSA file", output);
+			Assert.Contains("-bsa:<filename>", output);
+
+			output = Run("", "-listfiles");
+			Assert.Contains("The -bsa argument is required", output);
+			Assert.Contains("-bsa:<filename>", output);
+		}
+	}
+}
