@@ -107,5 +107,48 @@ namespace BSAReader.Tests
 			Assert.Contains("The -bsa argument is required", output);
 			Assert.Contains("-bsa:<filename>", output);
 		}
+
+		[Fact]
+		public void ExtractFindsAFileByBareNameOrFullPath()
+		{
+			string byName = Path.Combine(mTempDir, "byname");
+			Run("", "-bsa:" + mBsaFile, "-extract:probe.nif", "-basedir:" + byName);
+			Assert.Equal(Contents[0], File.ReadAllText(Path.Combine(byName, "meshes", "m", "probe.nif")));
+
+			string byPath = Path.Combine(mTempDir, "bypath");
+			Run("", "-bsa:" + mBsaFile, "-extract:" + Names[0], "-basedir:" + byPath);
+			Assert.Equal(Contents[0], File.ReadAllText(Path.Combine(byPath, "meshes", "m", "probe.nif")));
+
+			string output = Run("", "-bsa:" + mBsaFile, "-extract:nothere.nif", "-basedir:" + byPath);
+			Assert.Contains("nothere.nif could not be found in the archive", output);
+		}
+
+		[Fact]
+		public void ExtractAllWritesEveryEntryAtItsOwnPath()
+		{
+			string baseDir = Path.Combine(mTempDir, "all");
+			Run("", "-bsa:" + mBsaFile, "-extractall", "-basedir:" + baseDir);
+			for (int i = 0; i < Names.Length; ++i)
+			{
+				string extracted = Path.Combine(baseDir, Path.Combine(Names[i].Split('\\')));
+				Assert.Equal(Contents[i], File.ReadAllText(extracted));
+			}
+		}
+
+		[Fact]
+		public void ExtractAsksBeforeOverwriting()
+		{
+			string baseDir = Path.Combine(mTempDir, "out");
+			string target = Path.Combine(baseDir, "meshes", "m", "probe.nif");
+			Directory.CreateDirectory(Path.GetDirectoryName(target));
+			File.WriteAllText(target, "old");
+
+			string output = Run("n\n", "-bsa:" + mBsaFile, "-extract:probe.nif", "-basedir:" + baseDir);
+			Assert.Contains(target + " exists. Overwrite? [y/n]", output);
+			Assert.Equal("old", File.ReadAllText(target));
+
+			Run("y\n", "-bsa:" + mBsaFile, "-extract:probe.nif", "-basedir:" + baseDir);
+			Assert.Equal(Contents[0], File.ReadAllText(target));
+		}
 	}
 }

@@ -287,7 +287,7 @@ namespace BSAReader
 					BSAFile file = new BSAFile(bsaHeader.fileNames[i], bsaHeader.fileEntries[i],
 						bsaHeader.fileInfo2[i]);
 					bsaFiles.Add(file.Filename, file);
-					string filename = Path.GetFileName(file.Filename);
+					string filename = Path.GetFileName(file.Filename.Replace('\\', Path.DirectorySeparatorChar));
 					if(!bsaFilenameToBSAFile.ContainsKey(filename))
 						bsaFilenameToBSAFile.Add(filename, file);
 				}
@@ -333,7 +333,7 @@ namespace BSAReader
 				
 				if(file == null) throw new ApplicationException(mFilename + " could not be found in the archive");
 
-				string outputfilename = baseDir + file.Filename;
+				string outputfilename = baseDir + file.Filename.Replace('\\', Path.DirectorySeparatorChar);
 				if(File.Exists(outputfilename))
 				{
 					if(inputYesNo(outputfilename + " exists. Overwrite?") == false) return;
