@@ -25,29 +25,34 @@ namespace BSAReader.Tests
 			Directory.CreateDirectory(mTempDir);
 			mBsaFile = Path.Combine(mTempDir, "test.bsa");
 
+			WriteBsa(mBsaFile, Names, Contents);
+		}
+
+		private static void WriteBsa(string path, string[] names, string[] contents)
+		{
 			// signature, hash table offset, file count, size/offset pairs, name offsets, names, hashes, data
-			BinaryWriter writer = new BinaryWriter(File.Create(mBsaFile));
+			BinaryWriter writer = new BinaryWriter(File.Create(path));
 			int namesLength = 0;
-			foreach (string name in Names) namesLength += name.Length + 1;
+			foreach (string name in names) namesLength += name.Length + 1;
 			writer.Write(0x100u);
-			writer.Write((uint)(Names.Length * 12 + namesLength));
-			writer.Write((uint)Names.Length);
+			writer.Write((uint)(names.Length * 12 + namesLength));
+			writer.Write((uint)names.Length);
 			int offset = 0;
-			foreach (string data in Contents)
+			foreach (string data in contents)
 			{
 				writer.Write((uint)data.Length);
 				writer.Write((uint)offset);
 				offset += data.Length;
 			}
 			offset = 0;
-			foreach (string name in Names)
+			foreach (string name in names)
 			{
 				writer.Write((uint)offset);
 				offset += name.Length + 1;
 			}
-			foreach (string name in Names) writer.Write(Encoding.ASCII.GetBytes(name + "\0"));
-			foreach (string name in Names) writer.Write(0UL);
-			foreach (string data in Contents) writer.Write(Encoding.ASCII.GetBytes(data));
+			foreach (string name in names) writer.Write(Encoding.ASCII.GetBytes(name + "\0"));
+			foreach (string name in names) writer.Write(0UL);
+			foreach (string data in contents) writer.Write(Encoding.ASCII.GetBytes(data));
 			writer.Close();
 		}
 
@@ -133,6 +138,12 @@ namespace BSAReader.Tests
 				string extracted = Path.Combine(baseDir, Path.Combine(Names[i].Split('\\')));
 				Assert.Equal(Contents[i], File.ReadAllText(extracted));
 			}
+
+			string escaping = Path.Combine(mTempDir, "escaping.bsa");
+			WriteBsa(escaping, new string[] { "..\\escaped.txt" }, new string[] { "X" });
+			string output = Run("", "-bsa:" + escaping, "-extractall", "-basedir:" + baseDir);
+			Assert.Contains("..\\escaped.txt would be extracted outside", output);
+			Assert.False(File.Exists(Path.Combine(mTempDir, "escaped.txt")));
 		}
 
 		[Fact]

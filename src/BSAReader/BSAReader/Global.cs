@@ -333,7 +333,9 @@ namespace BSAReader
 				
 				if(file == null) throw new ApplicationException(mFilename + " could not be found in the archive");
 
-				string outputfilename = baseDir + file.Filename.Replace('\\', Path.DirectorySeparatorChar);
+				string outputfilename = Path.GetFullPath(baseDir + file.Filename.Replace('\\', Path.DirectorySeparatorChar));
+				if(outputfilename.StartsWith(Path.GetFullPath(baseDir), StringComparison.Ordinal) == false)
+					throw new ApplicationException(file.Filename + " would be extracted outside " + baseDir);
 				if(File.Exists(outputfilename))
 				{
 					if(inputYesNo(outputfilename + " exists. Overwrite?") == false) return;
